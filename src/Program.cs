@@ -97,8 +97,8 @@ internal static class Program {
         // Weights are UUID 5, serial 3 and manufacturer+product 2, with at least 5 needed. So a
         // UUID alone is enough (5), and so is a serial with a product (3+2=5), but a serial alone
         // (3) is not.
-        var strongCount = (Digest(uuid) is null ? 0 : 5) + (Digest(serial) is null ? 0 : 3) + (productDigest is null ? 0 : 2);
-        return new Fingerprint(strongCount >= 5, Digest(uuid), Digest(serial), productDigest);
+        var score = (Digest(uuid) is null ? 0 : 5) + (Digest(serial) is null ? 0 : 3) + (productDigest is null ? 0 : 2);
+        return new Fingerprint(score >= 5, Digest(uuid), Digest(serial), productDigest);
     }
 
     private static string? ReadString(ReadOnlySpan<byte> table, int stringsOffset, int structureEnd, byte requestedIndex) {
